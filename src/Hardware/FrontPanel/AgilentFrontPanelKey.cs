@@ -12,6 +12,22 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
         {
         }
 
+        /// <summary>The key map record type of each kind of key, valued as KeyType.</summary>
+        public enum KeyTypes
+        {
+            Qwerty      = KeyType.Qwerty,
+            RowColumn   = KeyType.RowColumn,
+            Volume      = KeyType.Volume,
+            Unique      = KeyType.Unique,
+        }
+
+        /// <summary>Bits ORed into a key map record's type byte.</summary>
+        public enum KeyCode
+        {
+            /// <summary>The key launches the instrument program when pressed while booting.</summary>
+            Boot        = 0x80,
+        }
+
         /// <summary>get/set: this Property will get/set the System.Windows.Forms.Button Object</summary>
         public object Button
         {

@@ -199,6 +199,40 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
     }
     #endregion CommandSetOne Commands
 
+    #region "Bus Commands"
+    /// <summary>
+    ///     The command bytes FrontPanelObject sends, under the names it uses; each takes its
+    ///     number from CommandSetOne.
+    /// </summary>
+    internal enum BusCommand : byte
+    {
+        cmdGetVersion                   = CommandSetOne.GetFirmwareInformation,
+        cmdGetCapabilities              = CommandSetOne.GetCapabilities,
+        cmdWriteEeprom                  = CommandSetOne.WriteEeprom,
+        cmdReadEeprom                   = CommandSetOne.ReadEeprom,
+        cmdReset                        = CommandSetOne.Reset,
+        cmdKeyLockout                   = CommandSetOne.SetKeyLockout,
+        cmdSimulateFrontPanelActivity   = CommandSetOne.SimulateFrontPanelActivity,
+        cmdExecuteIO                    = CommandSetOne.ExecuteWriteCycle,
+        cmdExecuteReadIO                = CommandSetOne.ExecuteReadCycle,
+        cmdBacklightOn                  = CommandSetOne.BacklightOn,
+        cmdDisplayIntensity             = CommandSetOne.DisplayIntensity,
+        cmdSendRawFrontPanelInput       = CommandSetOne.SetSendRawFrontPanelInput,
+        cmdScreenOn                     = CommandSetOne.DisplayOn,
+        cmdDisplayRotationZeroDegrees   = CommandSetOne.DisplayRotationZeroDegrees,
+        cmdPrintHistory                 = CommandSetOne.PrintHistory,
+        cmdGetSampleClockPeriod         = CommandSetOne.GetRpgSampleClockPeriod,
+        cmdAudioMute                    = CommandSetOne.AudioMute,
+        cmdWriteId                      = CommandSetOne.WriteId,
+        cmdReadId                       = CommandSetOne.ReadId,
+        cmdBeginNormalOperation         = CommandSetOne.BeginNormalOperation,
+        cmdSetSampleClockPeriod         = CommandSetOne.SetRpgSampleClockPeriod,
+        cmdLoadKeyMap                   = CommandSetOne.ReadKeyMapInEeprom,
+        cmdExecuteDownloadCode          = CommandSetOne.ExecuteFirmwareDownloadCode,
+        cmdClicksPerDetent              = CommandSetOne.OneClickPerDetent,
+    }
+    #endregion // "Bus Commands"
+
     #region "Enum HResult"
     /// <summary>
     ///     This enumeration contains HRESULT error codes.

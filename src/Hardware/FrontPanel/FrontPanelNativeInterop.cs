@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Agilent.Cdf.Api.Utils.Exceptions;
 
 namespace Agilent.Cdf.Api.Hardware.FrontPanel
 {
