@@ -79,9 +79,8 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
         static string GetExecutableDirectory()
         {
             string path = GetExecutablePath();
-            // Assumes the path has a backslash; if none is found LastIndexOf returns -1 and
-            // Substring throws.
-            int lastBackSlash = path.LastIndexOf('\\');
+            // The path ends at its last separator, a backslash on Windows or a slash on Mono.
+            int lastBackSlash = path.LastIndexOfAny(new char[] { '\\', '/' });
             string dir = path.Substring(0, lastBackSlash);
             return dir;
         }
@@ -166,8 +165,8 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                     {
                         if (portIdProduct == m_possibleProductIdValues[j])
                         {
-                            m_hubVendorId = portIdVendor;
-                            m_hubProductId = portIdProduct;
+                            m_hubVendorId = hub.IdVendor;
+                            m_hubProductId = hub.IdProduct;
                             _ignore_status = NativeMethods.CloseHubDevice(hHub);
                             return;
                         }
