@@ -768,10 +768,9 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
          * /////////////////////////////////////////////////////////////////// */
         void EraseWriteAndCheckFlash()
         {
-            // 64*128 is 8192 bytes, enough for Length after the adjustments below (24576 - 0x900 -
-            // 576 - 64 - 256 rounded up to whole rows is 20992... larger than 8192), so the erase
-            // check relies on ReadFLASH staying in bounds.
-            byte[] Data = new byte[ 64 * 128 ];   // 0x8000 bytes
+            // Room for the erase check's read of Length bytes: Length after the adjustments below
+            // is 24576 - 0x900 - 576 - 64 - 256 = 21376, rounded up to whole rows.
+            byte[] Data = new byte[ 0x8000 ];   // 0x8000 bytes
             byte[] sendbfr = new byte[ 64 ];
             byte[] readbfr = new byte[ 260 ];
             byte[] senddata = new byte[ 64 ];
