@@ -79,7 +79,8 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
         static string GetExecutableDirectory()
         {
             string path = GetExecutablePath();
-            // The path ends at its last separator, a backslash on Windows or a slash on Mono.
+            // The directory is the path up to its last separator: a backslash on Windows, a slash
+            // on Mono.
             int lastBackSlash = path.LastIndexOfAny(new char[] { '\\', '/' });
             string dir = path.Substring(0, lastBackSlash);
             return dir;
