@@ -36,6 +36,7 @@ namespace FrontPanel.Tests
         static void RunDownload(PicFrontPanelBootloader loader, string image, ref bool sawWriting)
         {
             Assert.Equal(0, loader.ProcessTheBinFile(image));
+            File.Delete(image);
             for (int i = 0; i < 600 && loader.DownloadThreadIsAlive; i++)
             {
                 sawWriting |= loader.Writing;
