@@ -50,7 +50,7 @@ static struct {
     int active_map;
     uint8_t keymap[KEYMAP_SIZE];        /* the map in use, loaded from EEPROM */
     int one_click_per_detent, rpg_period, lockout, display_on, backlight_on, intensity;
-    int audio_mute, rotation_zero_degrees, raw_input, normal_operation;
+    int audio_mute, rotation_zero_degrees, raw_input;
     uint8_t io[3][0x10000];             /* I/O cycle values by space and address */
     uint8_t flash[FLASH_SIZE];
     uint8_t boot_reply[64 + 5];
@@ -290,7 +290,7 @@ static void command(const uint8_t *c)
     case 19:
         read_memory(panel.id_address, ID_SIZE, address, r);
         break;
-    case 20: panel.normal_operation = 1; break;
+    case 20: break;                                             /* normal operation: answered */
     case 21: panel.rpg_period = p[0]; break;
     case 22:                                                    /* 0 reload, 1-2 select, 3 ask */
         if ((p[0] == 1 || p[0] == 2) && panel.keymaps >= 2)
