@@ -24,7 +24,7 @@ namespace FrontPanel.Tests
 
         static byte[] DesiredKeyMap()
         {
-            FrontPanelXmlReader reader = new FrontPanelXmlReader(XmlConfigurationTests.ConfigFile, XmlConfigurationTests.SchemaFile);
+            FrontPanelXmlReader reader = XmlConfigurationTests.Shipped();
             return reader.ConstructDesiredKeyMap(reader.GetKeys());
         }
 

@@ -11,7 +11,7 @@ namespace FrontPanel.Tests
         internal static readonly string ConfigFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrontPanelTranslationFile1.xml");
         internal static readonly string SchemaFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "XMLFrontPanelSchema1.xsd");
 
-        static FrontPanelXmlReader Shipped()
+        internal static FrontPanelXmlReader Shipped()
         {
             return new FrontPanelXmlReader(ConfigFile, SchemaFile);
         }
