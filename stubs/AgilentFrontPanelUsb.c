@@ -375,16 +375,18 @@ int GetInputReport(uint64_t handle, uint8_t *buffer, int length)
     return ok;
 }
 
-/* length counts the 63 bytes after the report id. */
+/* length counts the report id and the bytes after it; the panel zero-fills a short report. */
 int SetOutputReport(uint64_t handle, const uint8_t *buffer, int length)
 {
     int ok = 0;
+    uint8_t report[REPORT_SIZE - 1] = { 0 };
     pthread_mutex_lock(&lock);
     int i = find(handle);
-    if (i < 0 || handles[i].gone || length < 63)
+    if (i < 0 || handles[i].gone || length < 1)
         fail(i < 0 ? ERROR_INVALID_HANDLE : ERROR_DEVICE_NOT_CONNECTED, __LINE__);
     else {
-        command(buffer + 1);
+        memcpy(report, buffer + 1, (length > REPORT_SIZE ? REPORT_SIZE : length) - 1);
+        command(report);
         ok = 1;
     }
     pthread_mutex_unlock(&lock);

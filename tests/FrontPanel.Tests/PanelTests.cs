@@ -59,10 +59,16 @@ namespace FrontPanel.Tests
                     System.Threading.Thread.Sleep(20);
                 Assert.True(io.CloseSession());
                 Assert.False(io.SendCommand(Panel.Command(CommandSetOne.GetFirmwareInformation, 0)));
+
+                Assert.True(io.OpenSession(true, new[] { 0x210A }));
+                Assert.True(io.SendCommand(Panel.Command(CommandSetOne.GetFirmwareInformation, 0)));
+                for (int i = 0; i < 50 && reports.Count < 2; i++)
+                    System.Threading.Thread.Sleep(20);
+                Assert.True(io.CloseSession());
             }
-            byte[] report = Assert.Single(reports);
-            Assert.Equal((byte)InReportReason.CommandResponseEvent, report[1]);
-            Assert.Equal(4, report[4]);
+            Assert.Equal(2, reports.Count);
+            Assert.Equal((byte)InReportReason.CommandResponseEvent, reports[0][1]);
+            Assert.Equal(4, reports[0][4]);
         }
 
         [Fact]

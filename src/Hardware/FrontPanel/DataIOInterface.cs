@@ -396,7 +396,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                 m_frontPanelDisconnecting = false;
             }
 
-            int status = NativeMethods.SetOutputReport(m_hDataIo, m_outReport, BufferSize - 2);
+            int status = NativeMethods.SetOutputReport(m_hDataIo, m_outReport, BufferSize - 1);
             if (status == 0)
                 return false;
 
@@ -537,7 +537,11 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
         void StartThread()
         {
             // The event is reset before the thread starts so that WaitOne cannot return because of
-            // a signal from an earlier thread.
+            // a signal from an earlier thread. After CloseSession it is made anew, and the abort
+            // flag is cleared so the new thread runs.
+            if (m_threadEvent == null)
+                m_threadEvent = new ManualResetEvent(false);
+            m_abortThread = false;
             m_threadEvent.Reset();
 
             m_threadObject = new Thread(new ThreadStart(ListenForDataIoRx));
