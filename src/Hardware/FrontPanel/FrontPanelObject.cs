@@ -89,6 +89,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
             {
                 if (controller.Status != ServiceControllerStatus.Running)
                 {
+                    controller.Close();
                     return false;
                 }
             }
@@ -110,12 +111,14 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                 {
                     if (controller.Status != ServiceControllerStatus.Running)
                     {
+                        controller.Close();
                         return false;
                     }
                 }
                 catch (InvalidOperationException e)
                 {
                     Log(2, e.Message);
+                    controller.Close();
                     return false;
                 }
             }
@@ -561,10 +564,9 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
             {
                 throw new ArgumentException("writes must be 64-byte aligned");
             }
-            // Only the start address is tested against the key map. A write that begins before
-            // KeyMapAddress and runs into it does not trigger the reload. The 243 bytes are the
+            // Any write that overlaps the key map triggers the reload. The 243 bytes are the
             // 3-byte header plus the 3-byte entries that SetKeyMap addresses.
-            if (address >= keyMapStart && address < keyMapStart + 243)
+            if (address + length > keyMapStart && address < keyMapStart + 243)
             {
                 bIsKeyMapWrite = true;
             }
@@ -590,8 +592,11 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                 {
                     amendedStartAddress = address - persistedPreAddressBytesCount;
                     persistedPreAddressBytes = new byte[persistedPreAddressBytesCount];
-                    ReadEeprom(persistedPreAddressBytes, amendedStartAddress,
-                               persistedPreAddressBytes.Length);
+                    if (!ReadEeprom(persistedPreAddressBytes, amendedStartAddress,
+                                    persistedPreAddressBytes.Length))
+                    {
+                        return false;
+                    }
                 }
                 // in case we need to write after end of data,
                 // we won't want to erase what came after in EEPROM.
@@ -600,8 +605,11 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                 {
                     persistedPostAddressBytesCount = alignmentSize - persistedPostAddressBytesCount;
                     persistedPostAddressBytes = new byte[persistedPostAddressBytesCount];
-                    ReadEeprom(persistedPostAddressBytes, address + length,
-                               persistedPostAddressBytes.Length);
+                    if (!ReadEeprom(persistedPostAddressBytes, address + length,
+                                    persistedPostAddressBytes.Length))
+                    {
+                        return false;
+                    }
                 }
             }
             // ok, we've read the persisted before address and persisted after address;
@@ -1791,6 +1799,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
             else
             {
                 Log(1, "initObject(), GetFirmwareInformation() failed");
+                Close();
                 throw new IOException("Can not open Agilent Front Panel DataIo interface - is front panel connected?");
             }
             // Byte 3 of the version response selects the board type. A value of 3 or above means a
@@ -1835,6 +1844,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
             else
             {
                 Log(1, "GetFirmwareInformation(), unexpected major version #");
+                Close();
                 throw new IOException("Can not open Agilent Front Panel DataIo interface - is front panel connected?");
             }
         }
