@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Agilent.Cdf.Api.Hardware.FrontPanel;
 using Xunit;
@@ -83,6 +84,8 @@ namespace FrontPanel.Tests
                 Assert.Equal(32 * 1024, buffer[2] | buffer[3] << 8);
                 Assert.Equal(E_INVALIDARG, getCapabilities(0, data));
                 Assert.Equal(S_OK, displayOn(1));
+                Assert.Equal(S_OK, sendCommand(63, spin, 63, reply));
+                Assert.Equal(new byte[] { 0, 0x81, 1, 4 }, LastRpgEvent(out handle).Take(4));
 
                 Assert.Equal(S_OK, open(1, productIds));
                 buffer[0] = 0x81;

@@ -175,15 +175,14 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
 					Marshal.Copy(dataInt32, copyOfData, 0, dataLength);
 					
 					FP = new FrontPanelObject(copyOfData);
-					// Only the panel built from explicit data gets the knob event hooked; the
-					// default-constructed one raises nothing to native code.
-					FP.RpgSpin += FP_RpgSpin;
 					
 					if (FP == null)
 					{
 						return NativeInterop.SetLastNativeError(HResult.E_HANDLE, "Failed to create FrontPanel Object");
 					}
 				}
+				// Either panel forwards its knob events to native code.
+				FP.RpgSpin += FP_RpgSpin;
 				
 				return HResult.S_OK;
 			}

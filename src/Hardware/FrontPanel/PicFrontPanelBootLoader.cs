@@ -731,29 +731,28 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                     elapsed = System.DateTime.Now.Subtract( now );
                     Thread.Sleep( 1000 );
                 }while ( elapsed.TotalSeconds < maxWaitTimeSec && !foundFrontPanel );
-            }
 
-            if (foundFrontPanel)
-            {
-                DebugString( 1,
-                             "Wait finished, found front panel" );
-            }
-            else
-            {
-                // One final attempt with the extra flag after the poll loop times out; dataIO is
-                // already disposed by the using block here.
-                found = dataIO.OpenSession( false, vidPids, true );
-                if ( true == found )
+                if (foundFrontPanel)
                 {
-                    dataIO.CloseSession();
-                    foundFrontPanel = true;
                     DebugString( 1,
-                                 "Found front panel running normal code" );
+                                 "Wait finished, found front panel" );
                 }
                 else
                 {
-                    DebugString( 1,
-                                 "timed out waiting to find front panel" );
+                    // One final attempt, with a hub port reset, after the poll loop times out.
+                    found = dataIO.OpenSession( false, vidPids, true );
+                    if ( true == found )
+                    {
+                        dataIO.CloseSession();
+                        foundFrontPanel = true;
+                        DebugString( 1,
+                                     "Found front panel running normal code" );
+                    }
+                    else
+                    {
+                        DebugString( 1,
+                                     "timed out waiting to find front panel" );
+                    }
                 }
             }
             return foundFrontPanel; //finished.
@@ -830,7 +829,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                 {
                     if (Data[ idx ] != 0xFF)
                     {
-                        DebugString( 1, String.Format( "Expected Value at Address 0x{0:4x} : 0xFF), actual: 0x{1:X2}", idx, Data[ idx ] ) );
+                        DebugString( 1, String.Format( "Expected Value at Address 0x{0:X4} : 0xFF), actual: 0x{1:X2}", idx, Data[ idx ] ) );
                         failed = true;
                         break;
                     }
@@ -920,7 +919,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                 if (memcmp( str, 5, readbfr, 5, 16 ) != 0)
                 {
                     m_WriteInProgress = false;    // it's done;
-                    for (i = 5;i < 16;i++)
+                    for (i = 0;i < 16;i++)
                     {
                         DebugString( 1, String.Format( "Addr({0:x} wrote: {1:x}, read: {2:x}", ( address ) + i, str[ 5 + i ], readbfr[ 5 + i ] ) );
                     }
