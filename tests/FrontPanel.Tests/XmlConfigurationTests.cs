@@ -16,14 +16,19 @@ namespace FrontPanel.Tests
             return new FrontPanelXmlReader(ConfigFile, SchemaFile);
         }
 
-        /// <summary>A reader of the shipped configuration with one piece of text replaced.</summary>
-        static FrontPanelXmlReader Changed(string from, string to)
+        /// <summary>A copy of the shipped configuration with one piece of text replaced.</summary>
+        internal static string ChangedFile(string from, string to)
         {
             string text = File.ReadAllText(ConfigFile);
             Assert.Contains(from, text);
             string file = Path.GetTempFileName();
             File.WriteAllText(file, text.Replace(from, to));
-            return new FrontPanelXmlReader(file, SchemaFile);
+            return file;
+        }
+
+        static FrontPanelXmlReader Changed(string from, string to)
+        {
+            return new FrontPanelXmlReader(ChangedFile(from, to), SchemaFile);
         }
 
         [Fact]
@@ -71,6 +76,9 @@ namespace FrontPanel.Tests
             Assert.Equal("notepad", Assert.Single(reader.RpgAsKeyApplicationSets()).ApplicationName(0));
             Assert.Equal(2, Assert.Single(reader.RpgAsMouseWheelApplicationSets()).NumberOfApplications);
             Assert.Equal(0, Assert.Single(reader.RpgAsNoOperationApplicationSets()).NumberOfApplications);
+            FrontPanelXmlReader prefixed = Changed("<applicationName>notepad</applicationName>",
+                "<mstns:applicationName xmlns:mstns=\"urn:fp\">notepad</mstns:applicationName>");
+            Assert.Equal("notepad", Assert.Single(prefixed.RpgAsKeyApplicationSets()).ApplicationName(0));
 
             Assert.Equal(0, reader.LoggingLevel);
             Assert.Equal(1.5, reader.RpgMultiplier);

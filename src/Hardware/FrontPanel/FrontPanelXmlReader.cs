@@ -525,7 +525,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                                 applicationSet = new ApplicationSet( applicationSetName );
                                 }
                             }
-                        else if( childnode.Name == "applicationName" && applicationSet != null )
+                        else if( sName == "applicationName" && applicationSet != null )
                             {
                             applicationSet.AddApplication( childnode.InnerText );
                             }
@@ -567,7 +567,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                                 applicationSet = new ApplicationSet( applicationSetName );
                                 }
                             }
-                        else if( childnode.Name == "applicationName" && applicationSet != null )
+                        else if( sName == "applicationName" && applicationSet != null )
                             {
                             applicationSet.AddApplication( childnode.InnerText );
                             }
@@ -607,7 +607,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                                 applicationSet = new ApplicationSet( applicationSetName );
                                 }
                             }
-                        else if( childnode.Name == "applicationName" && applicationSet != null )
+                        else if( sName == "applicationName" && applicationSet != null )
                             {
                             applicationSet.AddApplication( childnode.InnerText );
                             }
@@ -647,7 +647,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                                 applicationSet = new ApplicationSet( applicationSetName );
                                 }
                             }
-                        else if( childnode.Name == "applicationName" && applicationSet != null )
+                        else if( sName == "applicationName" && applicationSet != null )
                             {
                             applicationSet.AddApplication( childnode.InnerText );
                             }
@@ -934,12 +934,11 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                     for (col = 0; col < 8; ++col)
                         {
                         // Maps the fixed 10 by 8 grid onto the key array using the configured
-                        // column count; with 6 columns, row 1 col 2 gives 2 + 6 = 8. Columns
-                        // beyond the configured count land on the next row's keys.
+                        // column count; with 6 columns, row 1 col 2 gives 2 + 6 = 8.
                         columnValue = col + (row * NumberOfColumns); // where r and c counts from zero
-                        // Positions past the configured keys get an empty record of type 0 holding
-                        // their own row and column.
-                        if (columnValue >= keys.Length)
+                        // Positions past the configured keys or columns get an empty record of
+                        // type 0 holding their own row and column.
+                        if (columnValue >= keys.Length || col >= NumberOfColumns)
                             {
                             desiredKeyMapNbytes[byteIndex++] = 0;
                             desiredKeyMapNbytes[byteIndex++] = (byte)row;
@@ -1031,9 +1030,11 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
 
                 var readerSettings = new System.Xml.XmlReaderSettings();
                 readerSettings.Schemas = new XmlSchemaSet();
-                // A null target namespace takes the namespace declared in the schema file itself;
-                // this schema reader is never closed here.
-                readerSettings.Schemas.Add(null, new System.Xml.XmlTextReader( m_xmlSchemaFile ));
+                // A null target namespace takes the namespace declared in the schema file itself.
+                using( var schemaReader = new System.Xml.XmlTextReader( m_xmlSchemaFile ) )
+                    {
+                    readerSettings.Schemas.Add(null, schemaReader);
+                    }
 
                 var reader = new System.Xml.XmlTextReader(m_xmlConfigFile);
                 reader.WhitespaceHandling = WhitespaceHandling.None;
