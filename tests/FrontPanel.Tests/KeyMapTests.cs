@@ -82,6 +82,14 @@ namespace FrontPanel.Tests
                 Assert.Equal("DIFF", keys["-"].Different);
                 Assert.Equal(keys["Enter"].HidKeyCode, keys["Enter"].HidKeyCodeSecondKeyMap);
                 Assert.Equal(26, keys["Launch"].Index);
+
+                // a HID code the US layout lacks has no counterpart
+                manager.LoadKeyMap(XmlConfigurationTests.ChangedFile("<hidKeycode>28</hidKeycode>", "<hidKeycode>135</hidKeycode>"),
+                                   XmlConfigurationTests.SchemaFile, InputLanguage.CurrentInputLanguage);
+                Assert.True(manager.FrontPanelKeys.Single(k => k.Label == "Y").InvalidInSecondKeyMap);
+                Assert.Throws<ArgumentException>(() => manager.LoadKeyMap(
+                    XmlConfigurationTests.ChangedFile("<SendRpgViaMouse>true</SendRpgViaMouse>", ""),
+                    XmlConfigurationTests.SchemaFile, InputLanguage.CurrentInputLanguage));
             }
         }
 

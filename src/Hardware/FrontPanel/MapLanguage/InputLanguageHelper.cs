@@ -160,10 +160,10 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel.MapLanguage
                 StringBuilder sb = new StringBuilder(40);
                 NativeMethods.GetKeyboardLayoutNameW(sb);
                 keyBoardName = sb.ToString();
-                // The lower-cased layout id is the lookup key. An id missing from the table throws
-                // KeyNotFoundException, and then the previous language is not restored.
-                keyBoardLayoutName = NativeMethods.KeyboardNamesFromId()[keyBoardName.ToLower()];
                 InputLanguage.CurrentInputLanguage = lang;
+                // The lower-cased layout id is the lookup key. An id missing from the table throws
+                // KeyNotFoundException.
+                keyBoardLayoutName = NativeMethods.KeyboardNamesFromId()[keyBoardName.ToLower()];
             }
         }
 }

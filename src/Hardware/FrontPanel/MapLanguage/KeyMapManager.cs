@@ -128,13 +128,12 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel.MapLanguage
             AgilentFrontPanelKey[] keys = fpReader.GetKeys();
             try
             {
-                // On failure KeyMapEN keeps its previous value, possibly null, and the front panel
-                // keys are still loaded.
                 KeyMapEN = fpReader.ConstructDesiredKeyMap(keys);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(@"Error[{0}] ConstructDesiredKeyMap", ex.Message.ToString());
+                throw;
             }
 
             LoadFpKeys(keys);
@@ -302,10 +301,9 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel.MapLanguage
             StringBuilder sb = new StringBuilder(40);
             NativeMethods.GetKeyboardLayoutNameW(sb);
             keyBoardName = sb.ToString();
-            // An id not found in the table throws before the language is restored and before
-            // anything is cached.
-            keyBoardLayoutName = NativeMethods.KeyboardNamesFromId()[keyBoardName.ToLower()];
             InputLanguage.CurrentInputLanguage = presentLanguage;
+            // An id not found in the table throws before anything is cached.
+            keyBoardLayoutName = NativeMethods.KeyboardNamesFromId()[keyBoardName.ToLower()];
             cachedKeyBoardNames[lang.Handle.ToInt32()] = keyBoardName;
             cachedLayoutNames[lang.Handle.ToInt32()] = keyBoardLayoutName;
         }
@@ -382,13 +380,12 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel.MapLanguage
                 fpKey.KeyType = 1; // QwertyKeyType
                 fpKey.HidModifier = key.HidModifier;
                 fpKey.HidKeyCode = key.HidKeyCode;
-                // A HID code missing from the US set gives a null KeyFact, and the next line then
-                // throws.
+                // A HID code missing from the US set gives a null KeyFact, and no counterpart.
                 fpKey.KeyFact = USKeys.FromHidCode(fpKey.HidKeyCode);
                 fpKey.KeyFactSecondKeyMap = NonUSKeys.FromHidCode(fpKey.HidKeyCode);
                 // The second map is matched by the US virtual key, not by HID, so a key that moves
                 // position in another layout still maps to the same character key.
-                KeyFact keyFactSecondKeyMap = KeyMapManager.FindKeyInfoVirtualKey(NonUSKeys.Keys, fpKey.KeyFact.VirtualKey);
+                KeyFact keyFactSecondKeyMap = fpKey.KeyFact == null ? null : KeyMapManager.FindKeyInfoVirtualKey(NonUSKeys.Keys, fpKey.KeyFact.VirtualKey);
                 // If the HID 0x2D virtual key is absent, the virtual key of HID 0x56 is tried
                 // instead.
                 if (null == keyFactSecondKeyMap && fpKey.HidKeyCode == 0x2D)
@@ -449,7 +446,7 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel.MapLanguage
                 fpKey.KeyFact = USKeys.FromHidCode(fpKey.HidKeyCode);
                 fpKey.KeyFactSecondKeyMap = NonUSKeys.FromHidCode(fpKey.HidKeyCode);
 
-                KeyFact keyFactSecondKeyMap = 
+                KeyFact keyFactSecondKeyMap = fpKey.KeyFact == null ? null :
                     KeyMapManager.FindKeyInfoVirtualKey(
                     NonUSKeys.Keys, fpKey.KeyFact.VirtualKey);
                 if (null == keyFactSecondKeyMap && fpKey.HidKeyCode == 0x2D)
