@@ -6,8 +6,7 @@
  * two a native host calls (CreateFPanelObject, GetLastRPGEvent).
  *
  * Settings, read from the environment when a HID handle is opened:
- *   FP_STUB_BOARD     microchip (default) or msp430; another name gives a microchip panel
- *                     reporting board type 1, which the library does not know
+ *   FP_STUB_BOARD     microchip (default) or msp430
  *   FP_STUB_MEMPAGE   microchip memory page setting: 0 or 2 give 32 KB of EEPROM, others 24 KB
  *   FP_STUB_PRODUCT   the panel's USB product id (default 0x210A); 0 leaves no panel attached
  *   FP_STUB_KEYMAPS   key maps the firmware switches between (default 2; 1: it reports map 0)
@@ -46,7 +45,7 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t reported = PTHREAD_COND_INITIALIZER;
 
 static struct {
-    int configured, microchip, unknown_board, mempage, product, keymaps;
+    int configured, microchip, mempage, product, keymaps;
     int stuck_armed, port_reset, in_bootloader;
     uint8_t eeprom[32 * 1024];
     int eeprom_size, id_address, xml_address, keymap_address;
@@ -109,7 +108,6 @@ static void configure(void)
     int microchip = !(board && strcasecmp(board, "msp430") == 0);
     int mempage = microchip ? env_int("FP_STUB_MEMPAGE", 0) & 7 : 0;
 
-    panel.unknown_board = microchip && board && *board && strcasecmp(board, "microchip") != 0;
     panel.product = env_int("FP_STUB_PRODUCT", 0x210A);
     panel.keymaps = env_int("FP_STUB_KEYMAPS", 2);
     if (env_int("FP_STUB_STUCK", 0)) {
@@ -234,7 +232,7 @@ static void command(const uint8_t *c)
     case 1:                                                     /* firmware information */
         r[1] = 2;                                               /* response version */
         r[2] = 3;                                               /* datastream version */
-        r[3] = panel.unknown_board ? 1 : panel.microchip ? 4 : 2; /* board type */
+        r[3] = panel.microchip ? 4 : 2;                         /* board type */
         r[4] = 1;                                               /* patch */
         address = panel.microchip ? panel.xml_address : panel.keymap_address;
         r[7] = address & 0xFF;

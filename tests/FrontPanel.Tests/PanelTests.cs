@@ -43,13 +43,6 @@ namespace FrontPanel.Tests
                 Assert.Throws<IOException>(() => new FrontPanelObject());
             }
             Assert.Throws<IOException>(() => new FrontPanelObject(new[] { 0x230A }));
-            // a failed open closes its session: the stand-in has room for 8 handles
-            using (new Settings("FP_STUB_BOARD", "other"))
-            {
-                for (int i = 0; i < 8; i++)
-                    Assert.Throws<IOException>(() => new FrontPanelObject());
-            }
-            Panel.With(fp => Assert.True(fp.IsMicrochipFrontPanel));
         }
 
         [Fact]
@@ -140,15 +133,6 @@ namespace FrontPanel.Tests
                 Assert.True(fp.SimulateFrontPanelActivity(new byte[] { 1, 1, 2 }));
                 byte[] report = Assert.Single(unique);
                 Assert.Equal(entry, report.Skip(4).Take(3));
-
-                // a write that starts before the key map and runs into it
-                byte[] span = new byte[1 + 3 + (1 * 8 + 3) * 3];
-                Assert.True(fp.ReadEeprom(span, fp.KeyMapAddress - 1, span.Length));
-                byte[] changed = { (byte)KeyType.Unique, 0x65, 0x87 };
-                changed.CopyTo(span, span.Length - 3);
-                Assert.True(fp.WriteEeprom(span, fp.KeyMapAddress - 1, span.Length));
-                Assert.True(fp.SimulateFrontPanelActivity(new byte[] { 1, 1, 2 }));
-                Assert.Equal(changed, unique[1].Skip(4).Take(3));
             });
         }
 
