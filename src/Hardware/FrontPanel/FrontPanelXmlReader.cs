@@ -929,16 +929,18 @@ namespace Agilent.Cdf.Api.Hardware.FrontPanel
                     desiredKeyMapNbytes[0] |= (0x10);
                     }
 
+                // Read once: each property read re-queries the document.
+                int numberOfColumns = NumberOfColumns;
                 for (row = 0; row < 10; ++row)
                     {
                     for (col = 0; col < 8; ++col)
                         {
                         // Maps the fixed 10 by 8 grid onto the key array using the configured
                         // column count; with 6 columns, row 1 col 2 gives 2 + 6 = 8.
-                        columnValue = col + (row * NumberOfColumns); // where r and c counts from zero
+                        columnValue = col + (row * numberOfColumns); // where r and c counts from zero
                         // Positions past the configured keys or columns get an empty record of
                         // type 0 holding their own row and column.
-                        if (columnValue >= keys.Length || col >= NumberOfColumns)
+                        if (columnValue >= keys.Length || col >= numberOfColumns)
                             {
                             desiredKeyMapNbytes[byteIndex++] = 0;
                             desiredKeyMapNbytes[byteIndex++] = (byte)row;
